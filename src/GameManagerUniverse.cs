@@ -893,7 +893,7 @@ public partial class GameManagerUniverse : MonoBehaviour
 			m_gm.Populate( m_currentNearestWorldInfo );
 			yield return null;
 			
-			m_gm.SpawnMarioAndTakeControl( Vector2.zero, startGame:true );
+			m_gm.SpawnMarioAndTakeControl( Vector2.zero, useWorldSpawn:true );
 			m_world.text = spawnWorld.GetName();
 
 			MusicManager.Instance.Play( m_currentNearestWorldInfo.seed % 6 );
@@ -924,6 +924,32 @@ public partial class GameManagerUniverse : MonoBehaviour
 		MusicManager mm = MusicManager.Instance;
 		mm.Stop();
 		mm.Play( m_currentNearestWorldInfo.seed % 6 );
+	}
+
+	// Tints the camera for the current world: each of red, green and blue is shifted by Perlin
+	// noise of the world's cell.
+	void SetColourCurves( bool enable = true )
+	{
+		if ( m_colourCurves == null ) {
+			m_colourCurves = Camera.main.GetComponent<ColorCorrectionCurves>();
+		}
+
+		m_colourCurves.enabled = enable;
+		if ( !enable ) {
+			return;
+		}
+
+		Vector2I cell = m_currentNearestWorld.m_position;
+		m_colourCurves.redChannel = ShiftedCurve( cell, m_redNoiseScale );
+		m_colourCurves.greenChannel = ShiftedCurve( cell, m_greenNoiseScale );
+		m_colourCurves.blueChannel = ShiftedCurve( cell, m_blueNoiseScale );
+		m_colourCurves.UpdateParameters();
+	}
+
+	AnimationCurve ShiftedCurve( Vector2I cell, float noiseScale )
+	{
+		float shift = ( Mathf.PerlinNoise( cell.x * noiseScale, cell.y * noiseScale ) - 0.5f ) * m_colourShiftStrength;
+		return AnimationCurve.Linear( 0.0f, shift, 1.0f, 1.0f + shift );
 	}
 
 	public class World

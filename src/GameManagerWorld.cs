@@ -2765,6 +2765,19 @@ public partial class GameManagerWorld : MonoBehaviour
         }
     }
 
+    /// <summary>
+    /// Column x sits at the angle a = 2*PI*x/width clockwise from straight up, at radius
+    /// worldRadius + p.y; c is relative to worldRoot, and angle (degrees) turns an object's up away
+    /// from the planet's centre.
+    /// </summary>
+    void TransformWorldToUniverse(Vector2 p, out Vector2 c, out float angle)
+    {
+        float a = 2f * Mathf.PI * p.x / (float)world.width;
+        float r = worldRadius + p.y;
+        c = new Vector2(r * Mathf.Sin(a), r * Mathf.Cos(a));
+        angle = -a * Mathf.Rad2Deg;
+    }
+
     Vector2 TransformUniverseToWorld(Vector2 p)
     {
         var sp = worldRoot.transform.position;

@@ -1,0 +1,45 @@
+using UnityEngine;
+
+public class WorldGen : MonoBehaviour
+{
+    public const int WIDTH = 400;
+    public const int HEIGHT = 16;
+
+    public int seed;
+    public int area_type;
+    public float difficulty;
+    public World output;
+
+    public void BenWantsThisInit()
+    {
+        WorldGenImageChunk.SetupAllPossibilities();
+    }
+
+    /// <summary>
+    /// Seed 0 is the start planet, built from the whole level image; any other seed is filled with
+    /// image chunks of area_type. The terrain follows the seed alone, and the caller's Random
+    /// state is put back afterwards.
+    /// </summary>
+    public void GenerateAll()
+    {
+        var callerState = Random.state;
+        Random.InitState(seed);
+
+        output = new World(WIDTH, HEIGHT);
+        output.seed = seed;
+
+        if (seed == 0)
+        {
+            new WorldGenImageChunk(output, this, 0, WIDTH, WorldGenImageChunk.SelectCandidates(-1, difficulty)).Generate();
+        }
+        else
+        {
+            for (int x = 0; x < WIDTH; x += WorldGenImageChunk.CHUNK_WIDTH)
+            {
+                new WorldGenImageChunk(output, this, x, x + WorldGenImageChunk.CHUNK_WIDTH).Generate();
+            }
+        }
+
+        Random.state = callerState;
+    }
+}
