@@ -45,6 +45,8 @@ public static class SceneBuilder
 		GameObject planet = new GameObject("Planet");
 		planet.AddComponent<MeshRenderer>();
 		gmu.m_worldPrefab = Engine.MakePrefab(planet);
+		// The scene's thrust: the script's default of 1 never overcomes its friction of 10.
+		gmu.m_speed = 20.0f;
 		gmu.m_ship = ship;
 		gmu.m_shipFx = Child(ship, "Engine FX").AddComponent<ParticleSystem>();
 		gmu.m_bgFx = Child(ship, "Background FX").AddComponent<ParticleSystem>();

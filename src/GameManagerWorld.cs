@@ -2267,7 +2267,7 @@ public partial class GameManagerWorld : MonoBehaviour
                             // Colliding with ceiling tile, stop pushing upwards
                             e.triggerJump = false;
                             e.jumpImpulse = 0;
-                            p = hit.centroid + new Vector2(0, -0.1f);
+                            p = hit.centroid - e.collisionOffset + new Vector2(0, -0.1f);
                             if (e == player && enteringShip)
                             {
                                 GetBackInShip();

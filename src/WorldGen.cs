@@ -1,4 +1,5 @@
 using UnityEngine;
+using System.Collections.Generic;
 
 public class WorldGen : MonoBehaviour
 {
@@ -9,6 +10,10 @@ public class WorldGen : MonoBehaviour
     public int area_type;
     public float difficulty;
     public World output;
+
+    // Each planet's World is kept, so a rebuilt planet shares its coin list and tiles with the
+    // last build: taken coins and used blocks stay so.
+    Dictionary<o<int, int>, World> built = new Dictionary<o<int, int>, World>();
 
     public void BenWantsThisInit()
     {
@@ -22,6 +27,12 @@ public class WorldGen : MonoBehaviour
     /// </summary>
     public void GenerateAll()
     {
+        var key = new o<int, int>(seed, area_type);
+        if (built.TryGetValue(key, out output))
+        {
+            return;
+        }
+
         var callerState = Random.state;
         Random.InitState(seed);
 
@@ -41,5 +52,6 @@ public class WorldGen : MonoBehaviour
         }
 
         Random.state = callerState;
+        built[key] = output;
     }
 }

@@ -403,7 +403,7 @@ namespace UnityEngine
 			int ba = s_perm[s_perm[xi + 1] + yi], bb = s_perm[s_perm[xi + 1] + yi + 1];
 			float x1 = Lerp(Grad(aa, xf, yf), Grad(ba, xf - 1, yf), u);
 			float x2 = Lerp(Grad(ab, xf, yf - 1), Grad(bb, xf - 1, yf - 1), u);
-			return 0.5f + 0.5f * Lerp(x1, x2, v);
+			return 0.5f + 0.7f * Lerp(x1, x2, v);
 		}
 	}
 
