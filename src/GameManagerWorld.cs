@@ -2154,10 +2154,10 @@ public partial class GameManagerWorld : MonoBehaviour
                             switch (pidx.type)
                             {
                                 case 3://SMALLDOUBLE:
-                                case 5://LARGEDOUBLE:
                                     anyUnderHit = true;
                                     break;
                                 case 4://QUESTION:
+                                case 5://LARGEDOUBLE:
                                     anyUnderHit = true;
                                     isPlayerUnderHit = e == player;
                                     break;
