@@ -261,7 +261,6 @@ namespace UnityEngine
 		public void SetTrigger(string name) { m_triggers.Add(name); }
 		public void ResetTrigger(string name) { m_triggers.Remove(name); }
 		public void SetFloat(string name, float value) { m_floats[name] = value; }
-		public float GetFloat(string name) { return m_floats.TryGetValue(name, out float v) ? v : 0; }
 	}
 
 	public class AnimationCurve
