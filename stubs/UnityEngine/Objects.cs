@@ -2,7 +2,6 @@
 // transform hierarchy), Instantiate and Destroy.
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 
 namespace UnityEngine
 {
@@ -134,7 +133,9 @@ namespace UnityEngine
 			this.name = name;
 		}
 
-		GameObject(bool register)
+		// A copy for Instantiate: its components come from the original, and it joins the scene
+		// once the whole copy is made.
+		GameObject(bool copy)
 		{
 		}
 
