@@ -140,7 +140,6 @@ public sealed class Driver : IDisposable
 		Run(1);
 	}
 
-	public static string Text(Text t) { return t.text; }
 	public static string Typed(TextTyper t) { return t.GetComponent<CanvasGroup>().alpha > 0 ? t.GetComponent<Text>().text : ""; }
 
 	public void Dispose()
