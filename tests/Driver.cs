@@ -119,6 +119,19 @@ public sealed class Driver : IDisposable
 		return n;
 	}
 
+	/// <summary>The first live entity whose type starts with the name given.</summary>
+	public object Find(string type)
+	{
+		foreach (object e in Entities)
+		{
+			if (Get(e, "type").ToString().StartsWith(type) && !(bool)Get(e, "dead"))
+			{
+				return e;
+			}
+		}
+		return null;
+	}
+
 	/// <summary>Puts the player at a spot of the planet, at rest.</summary>
 	public void Teleport(float x, float y)
 	{

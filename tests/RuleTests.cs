@@ -192,11 +192,7 @@ public class RuleTests
 	{
 		using (Driver d = Driver.Game())
 		{
-			object g = null;
-			foreach (object e in d.Entities)
-			{
-				g = g ?? (Driver.Get(e, "type").ToString().StartsWith("Goomba") ? e : null);
-			}
+			object g = d.Find("Goomba");
 			Vector2 at = (Vector2)Driver.Get(g, "p");
 			d.Teleport(at.x - 0.6f, at.y);
 			d.Run(2);

@@ -123,14 +123,6 @@ namespace UnityEngine
 			}
 		}
 
-		internal static void Enabled(MonoBehaviour b)
-		{
-			if (b.m_awake && b.gameObject.activeInHierarchy)
-			{
-				b.m_messages[OnEnable]?.Invoke(b);
-			}
-		}
-
 		const int Awake = 0, OnEnable = 1, Start = 2, FixedUpdate = 3, Update = 4;
 		static readonly string[] s_messageNames = { "Awake", "OnEnable", "Start", "FixedUpdate", "Update" };
 

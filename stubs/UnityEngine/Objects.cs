@@ -224,10 +224,6 @@ namespace UnityEngine
 		/// <summary>Puts this object, its children and their components into the running scene.</summary>
 		internal void Register()
 		{
-			if (m_inScene)
-			{
-				return;
-			}
 			m_inScene = true;
 			Engine.Objects.Add(this);
 			foreach (Component c in m_components.ToArray())
@@ -295,21 +291,7 @@ namespace UnityEngine
 
 	public class Behaviour : Component
 	{
-		bool m_enabled = true;
-
-		public bool enabled
-		{
-			get { return m_enabled; }
-			set
-			{
-				bool wasEnabled = m_enabled;
-				m_enabled = value;
-				if (value && !wasEnabled && this is MonoBehaviour mb)
-				{
-					Engine.Enabled(mb);
-				}
-			}
-		}
+		public bool enabled = true;
 	}
 
 	public class Coroutine
@@ -473,10 +455,6 @@ namespace UnityEngine
 				rotation = r;
 				Vector3 ps = value == null ? Vector3.one : value.lossyScale;
 				localScale = new Vector3(s.x / ps.x, s.y / ps.y, s.z / ps.z);
-				if (value != null && value.gameObject.m_inScene)
-				{
-					gameObject.Register();
-				}
 			}
 		}
 
