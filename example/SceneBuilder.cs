@@ -149,6 +149,10 @@ public static class SceneBuilder
 		gm.tileCollider = Collider<TileIndex>("Tile Collider", "World");
 		gm.goombaCollider = Collider<EntityRef>("Goomba Collider", "GoombaWorld");
 		gm.entityCollider = Collider<EntityRef>("Player Collider", "Default");
+		// The scene's entity boxes are 0.9 high: at the default of 1 a landed box touches the tile's
+		// top, so a walk off a ledge meets the ledge at distance 0 and is put back every frame.
+		gm.goombaCollider.size = new Vector2(1, 0.9f);
+		gm.entityCollider.size = new Vector2(1, 0.9f);
 		return gm;
 	}
 

@@ -177,6 +177,7 @@ public partial class GameManagerUniverse : MonoBehaviour
 		}
 		
 		m_visitedWorlds = new Dictionary<Vector2I, GameManagerWorld.WorldInfo>();
+		m_gm.ForgetWorlds();
 
 		m_deathScreen.SetActive( false );
         m_gameOverScreen.SetActive( false );
@@ -358,6 +359,9 @@ public partial class GameManagerUniverse : MonoBehaviour
 		}
 
 		UpdateShip();
+		if ( !m_systemsEnabled ) {
+			return;
+		}
 		UpdateVisibleWorlds();
 		if (!m_transitioning) {
 			UpdateInput();

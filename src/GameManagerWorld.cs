@@ -224,6 +224,13 @@ public partial class GameManagerWorld : MonoBehaviour
         this.ship = ship;
     }
 
+    // A new game forgets the planets the last one changed; the first Reset comes before Start.
+    public void ForgetWorlds()
+    {
+        if (worldGen != null)
+            worldGen.Forget();
+    }
+
     // Called by UI class to request the world/goombas/etc. are loaded into the foreground scene
     public WorldInfo CreateWorld(Transform parent, int planetIndexX, int planetIndexY, GameManagerUniverse.World.Type type)
     {

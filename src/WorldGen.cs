@@ -15,6 +15,12 @@ public class WorldGen : MonoBehaviour
     // last build: taken coins and used blocks stay so.
     Dictionary<o<int, int>, World> built = new Dictionary<o<int, int>, World>();
 
+    /// <summary>Forgets the kept Worlds, so that each planet is next built afresh.</summary>
+    public void Forget()
+    {
+        built.Clear();
+    }
+
     public void BenWantsThisInit()
     {
         WorldGenImageChunk.SetupAllPossibilities();
@@ -47,7 +53,7 @@ public class WorldGen : MonoBehaviour
         {
             for (int x = 0; x < WIDTH; x += WorldGenImageChunk.CHUNK_WIDTH)
             {
-                new WorldGenImageChunk(output, this, x, x + WorldGenImageChunk.CHUNK_WIDTH).Generate();
+                new WorldGenImageChunk(output, this, x, Mathf.Min(x + WorldGenImageChunk.CHUNK_WIDTH, WIDTH)).Generate();
             }
         }
 

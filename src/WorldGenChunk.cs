@@ -1,5 +1,5 @@
 /// <summary>
-/// Fills the columns from start_x up to end_x of a World; end_x may run past the world's width.
+/// Fills the columns from start_x up to end_x of a World; end_x is at most the world's width.
 /// </summary>
 public abstract class WorldGenChunk
 {

@@ -36,7 +36,7 @@ public class RuleTests
 	}
 
 	[Fact]
-	public void ChunksMatchTheNearestColourMirrorAtRandomAndWrapAtTheSeam()
+	public void ChunksMatchTheNearestColourMirrorAtRandomAndStopAtTheWorldsEdge()
 	{
 		Engine.Reset();
 		WriteChunk("chunk");
@@ -51,7 +51,7 @@ public class RuleTests
 			Assert.False(w.tiles[x, 15].bg);
 		}
 		int mirrored = 0;
-		for (int chunk = 1; chunk < 12; chunk++)
+		for (int chunk = 0; chunk < 12; chunk++)
 		{
 			bool left = w.tiles[chunk * 32, 14].type == 2;
 			bool right = w.tiles[chunk * 32 + 31, 14].type == 2;
@@ -59,15 +59,18 @@ public class RuleTests
 			mirrored += right ? 1 : 0;
 			Assert.Contains(new Vector2(chunk * 32 + (right ? 11 : 20), 14), w.goombas);
 		}
-		Assert.InRange(mirrored, 1, 10);
+		Assert.InRange(mirrored, 1, 11);
 
-		// the last chunk runs from 384 past the edge, onto columns 0 to 15
-		bool lastUnmirrored = w.tiles[384, 14].type == 2;
-		Assert.True(lastUnmirrored || w.tiles[15, 14].type == 2);
-		Vector2 goomba = lastUnmirrored ? new Vector2(4, 14) : new Vector2(395, 14);
-		Assert.Contains(goomba, w.goombas);
-		Assert.Equal(0, w.tiles[(int)goomba.x, 14].type);
-		Assert.Equal(13, w.goombas.Count);
+		// the last chunk is cropped at the world's edge to columns 384 to 399: the block or the goomba
+		bool blockKept = w.tiles[384, 14].type == 2;
+		Assert.Equal(!blockKept, w.goombas.Contains(new Vector2(395, 14)));
+		Assert.Equal(blockKept ? 12 : 13, w.goombas.Count);
+		int blocks = 0;
+		for (int x = 0; x < w.width; x++)
+		{
+			blocks += w.tiles[x, 14].type == 2 ? 1 : 0;
+		}
+		Assert.Equal(blockKept ? 13 : 12, blocks);
 	}
 
 	[Fact]
@@ -85,6 +88,18 @@ public class RuleTests
 		Assert.Equal(a.tiles, b.tiles);
 		Assert.Equal(a.coins, b.coins);
 		Assert.NotEqual(a.tiles, Generate(1235, 3).tiles);
+
+		// no coin or goomba stands in a solid cell or twice
+		for (int seed = 1; seed <= 50; seed++)
+		{
+			World w = Generate(seed, seed % 5);
+			System.Collections.Generic.HashSet<Vector2> cells = new System.Collections.Generic.HashSet<Vector2>();
+			foreach (Vector2 v in System.Linq.Enumerable.Concat(w.coins, w.goombas))
+			{
+				Assert.True(cells.Add(v));
+				Assert.False(World.TileSolid(w.tiles[(int)v.x, (int)v.y]));
+			}
+		}
 	}
 
 	[Fact]
@@ -205,8 +220,9 @@ public class RuleTests
 			d.ClearGoombas();
 			Assert.True(d.RunUntil(() => d.Count("Goomba") == 0 && d.Entities.Count == d.Count("CoinStatic") + 1, 100));
 
-			object pitGoomba = d.Call("SpawnGoomba", new Vector2(61, 6), GameManagerWorld.EntityType.GoombaStandard);
-			d.Run(100);
+			object pitGoomba = d.Call("SpawnGoomba", new Vector2(59.5f, 8), GameManagerWorld.EntityType.GoombaStandard);
+			Driver.Set(pitGoomba, "f", new Vector2(1, 0));
+			d.Run(200);
 			Assert.False(d.Entities.Contains(pitGoomba));
 
 			object side = d.Call("SpawnGoomba", new Vector2(40, 10), GameManagerWorld.EntityType.GoombaStandard);
@@ -237,11 +253,15 @@ public class RuleTests
 	}
 
 	[Fact]
-	public void TheLastLifeEndsTheGameAndTheTitleComesBackReset()
+	public void TheLastLifeEndsTheGameAndTheTitleComesBackReset_ThenANewGameHasAllItsCoins()
 	{
 		using (Driver d = Driver.Game())
 		{
 			d.ClearGoombas();
+			int coins = d.Count("CoinStatic");
+			d.Teleport(21, 6);
+			d.Run(60, "right");
+			Assert.Equal(coins - 3, d.Count("CoinStatic"));
 			Driver.Set(d.Universe, "m_numLives", 1);
 			d.Teleport(60, 6);
 			Assert.True(d.RunUntil(() => d.Universe.m_gameOverScreen.activeSelf, 300, "right"));
@@ -255,6 +275,10 @@ public class RuleTests
 			Assert.Equal("003", d.Universe.m_lives.text);
 			Assert.Equal("?-?", d.Universe.m_world.text);
 			Assert.Equal("Uninitialised", d.Mode);
+			d.Run(5, "fire1");
+			d.Run(15);
+			Assert.Equal("1-1", d.Universe.m_world.text);
+			Assert.Equal(coins, d.Count("CoinStatic"));
 		}
 	}
 
@@ -263,6 +287,7 @@ public class RuleTests
 	{
 		using (Driver d = Driver.Game(foundToad: true))
 		{
+			d.ClearGoombas();
 			d.Run(100);
 			Assert.True(d.RunUntil(() => d.Player == null, 80, "fire2"));
 			d.Run(60, "fire2");
@@ -274,6 +299,24 @@ public class RuleTests
 			d.Run(2);
 			Assert.Equal("Playing", d.Mode);
 			Assert.False(d.Universe.m_ship.GetComponent<Renderer>().enabled);
+		}
+	}
+
+	[Fact]
+	public void ALandingByCoastingKeepsThePlanetsTrackPlaying()
+	{
+		using (Driver d = Driver.Game(foundToad: true))
+		{
+			JobTests.Board(d);
+			Transform planet = JobTests.Approach(d, 120).m_gob.transform;
+			d.Run(1);
+			var info = (GameManagerWorld.WorldInfo)Driver.Get(d.Universe, "m_currentNearestWorldInfo");
+			Assert.True(d.RunUntil(() => (planet.position - d.Universe.m_ship.transform.position).magnitude < info.worldRadius + 6, 600, "fire1"));
+			Assert.True(d.RunUntil(() => d.Mode == "Playing", 100));
+			d.Run(5);
+			AudioSource music = UnityEngine.Object.FindObjectOfType<MusicManager>().GetComponent<AudioSource>();
+			Assert.Equal("m_tracks[" + info.seed % 6 + "]", music.clip.name);
+			Assert.True(music.isPlaying);
 		}
 	}
 
