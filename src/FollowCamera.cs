@@ -17,6 +17,7 @@ public class FollowCamera : MonoBehaviour
 	public bool HasInput { get; set; }
 
 	Vector3 m_hudInitPos;
+	Vector3 m_hudOffset;
 	Vector2I m_screenDims;
 
 	// manages camera's position as it follows m_followObject
@@ -40,8 +41,8 @@ public class FollowCamera : MonoBehaviour
 		if (Screen.width != m_screenDims.x || Screen.height != m_screenDims.y)
 		{
 			// Re-read only when the screen size changes, because shake offsets are added to this
-			// resting position each frame.
-			m_hudInitPos = m_hudShake.transform.position;
+			// resting position each frame; last frame's offset is taken off.
+			m_hudInitPos = m_hudShake.transform.position - m_hudOffset;
 			m_screenDims = new Vector2I(Screen.width, Screen.height);
 		}
 
@@ -68,6 +69,7 @@ public class FollowCamera : MonoBehaviour
 		pos.z = -12;
 		// Reset every frame so shake offsets never accumulate.
 		m_hudShake.transform.position = m_hudInitPos;
+		m_hudOffset = Vector3.zero;
 		// set random effect while boosting
 		if (Boosting)
 		{
@@ -78,6 +80,7 @@ public class FollowCamera : MonoBehaviour
 			pos += (Vector3)randCir * m_screenShakeAmount;
 
 			Vector2 hudOff = randCir;
+			m_hudOffset = hudOff;
 			// avoid black screen effect
 			m_hudShake.transform.position = m_hudInitPos + (Vector3)hudOff;
 		}

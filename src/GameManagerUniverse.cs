@@ -533,7 +533,8 @@ public partial class GameManagerUniverse : MonoBehaviour
 		Vector2I maxExtant = pos + new Vector2I(m_visibleSize, m_visibleSize);
 		for (int i = 0; i < m_worlds.Count; i++) {
 			World world = m_worlds[i];
-			if (world == null) {
+			// The current planet stays until UpdateNearestPlanet lets it go, as its world hangs on it.
+			if (world == null || world == m_currentNearestWorld) {
 				continue;
 			}
 			// Visible window is [pos-m_visibleSize, pos+m_visibleSize) on each axis, so with size

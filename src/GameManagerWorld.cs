@@ -1550,6 +1550,12 @@ public partial class GameManagerWorld : MonoBehaviour
         int index = 0;
         foreach (var c in world.goombas)
         {
+            // Preset positions are used up to goombaCount. The loop below tops up the count with
+            // random spots.
+            if (index >= worldInfo.goombaCount)
+            {
+                break;
+            }
             var cc = c;
             var type = EntityType.GoombaStandard;
             if (Random.value > 0.2)
@@ -1563,12 +1569,6 @@ public partial class GameManagerWorld : MonoBehaviour
             cc.y = world.height - 1 - cc.y;
             SpawnGoomba(cc, type);
             index++;
-            // Because index is compared with > after the increment, up to goombaCount+1 preset
-            // positions are used. The loop below tops up the count with random spots.
-            if (index > worldInfo.goombaCount)
-            {
-                break;
-            }
         }
         for (int i = index; i < worldInfo.goombaCount; i++)
         {
@@ -1725,7 +1725,7 @@ public partial class GameManagerWorld : MonoBehaviour
         {
             requireMoveRetrigger = false;
         }
-        else
+        else if (!requireMoveRetrigger)
         {
             player.move = move;
         }
@@ -2145,11 +2145,12 @@ public partial class GameManagerWorld : MonoBehaviour
                     if (vel.y > 0) // going up
                     {
                         // A head hit counts only when the entity is within 0.3 of the tile centre
-                        // horizontally and the tile above the hit block is not solid.
+                        // horizontally and the tile below the hit block is not solid; a solid one
+                        // there buries the face that was hit, as in the landing check.
                         bool aligned = Mathf.Abs(hit.centroid.x - (p.x + e.collisionOffset.x)) < 0.3f;
                         var pidx = GetTileIndexFromCollider(hit.collider);
-                        // pidx.y is up-positive. Row height-1-(y-1) is the tile one step higher,
-                        // and y = 0 has nothing above it.
+                        // pidx.y is up-positive. Row height-1-(y-1) is the tile one step lower,
+                        // and y = 0 has nothing below it.
                         var higherTile = (pidx.y > 0) ? world.tiles[pidx.x, world.height - 1 - (pidx.y - 1)] : new World.Tile();
                         if (hit.normal.y < -0.1 && aligned && !World.TileSolid(higherTile))
                         {
@@ -2760,8 +2761,7 @@ public partial class GameManagerWorld : MonoBehaviour
 
             if (smooth)
             {
-                // The RotateTowards result is not stored, and the rotation is set directly below.
-                Quaternion.RotateTowards(absolute ? tr.rotation : tr.localRotation, quat, Time.fixedDeltaTime * slerp_speed);
+                quat = Quaternion.RotateTowards(absolute ? tr.rotation : tr.localRotation, quat, Time.fixedDeltaTime * slerp_speed);
             }
             if (absolute)
                 tr.rotation = quat;

@@ -110,9 +110,10 @@ public class WorldGenImageChunk : WorldGenChunk
 
 		int width = end_x - start_x;
 
-		// Both loops stop at the smaller of image and world size, so oversized images are cropped
-		// rather than overflowing.
-		for (int h = 0; h < t2d.height && h < _w.height; h++)
+		// The columns stop at the smaller of image and chunk width, and the rows take the world's
+		// lowest rows that the image covers, so oversized images are cropped rather than
+		// overflowing and a lower image leaves the world's top rows untouched.
+		for (int h = Mathf.Max(0, _w.height - t2d.height); h < _w.height; h++)
 		{
 			for (int c = 0; c < t2d.width && c < width; c++)
 			{

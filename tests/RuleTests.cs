@@ -7,17 +7,17 @@ using Xunit;
 /// <summary>The rules, branches and error paths the jobs rest on.</summary>
 public class RuleTests
 {
-	// A 32 x 16 chunk: off-colour dirt along the bottom row, an exact block at the left of the row
-	// above and an off-colour goomba at column 20 of that row.
-	static void WriteChunk(string name)
+	// A chunk 32 wide and 16 high unless given: off-colour dirt along the bottom row, an exact
+	// block at the left of the row above and an off-colour goomba at column 20 of that row.
+	static void WriteChunk(string name, int height = 16)
 	{
-		BigGustave.PngBuilder png = BigGustave.PngBuilder.Create(32, 16, false);
+		BigGustave.PngBuilder png = BigGustave.PngBuilder.Create(32, height, false);
 		for (int x = 0; x < 32; x++)
 		{
-			png.SetPixel(0x9E, 0x66, 0x42, x, 15);
+			png.SetPixel(0x9E, 0x66, 0x42, x, height - 1);
 		}
-		png.SetPixel(0xBF, 0x93, 0x75, 0, 14);
-		png.SetPixel(0xF0, 0x10, 0x08, 20, 14);
+		png.SetPixel(0xBF, 0x93, 0x75, 0, height - 2);
+		png.SetPixel(0xF0, 0x10, 0x08, 20, height - 2);
 		Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "Resources", "rules"));
 		using (FileStream f = File.Create(Path.Combine(AppContext.BaseDirectory, "Resources", "rules", name + ".png")))
 		{
@@ -71,6 +71,13 @@ public class RuleTests
 			blocks += w.tiles[x, 14].type == 2 ? 1 : 0;
 		}
 		Assert.Equal(blockKept ? 13 : 12, blocks);
+
+		// an image lower than the world stands on the world's bottom rows
+		WriteChunk("low", 8);
+		WorldGenImageChunk.AddPossibility("rules/low", 8, 0, 1);
+		World low = Generate(42, 8);
+		Assert.Equal(1, low.tiles[5, 15].type);
+		Assert.Equal(0, low.tiles[5, 7].type);
 	}
 
 	[Fact]
