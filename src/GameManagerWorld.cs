@@ -2802,6 +2802,6 @@ public partial class GameManagerWorld : MonoBehaviour
 
     public int HashCoord(int x, int y)
     {
-        return new o<int, int>(x, y).GetHashCode();
+        return new Pair<int, int>(x, y).GetHashCode();
     }
 }

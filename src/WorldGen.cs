@@ -13,7 +13,7 @@ public class WorldGen : MonoBehaviour
 
     // Each planet's World is kept, so a rebuilt planet shares its coin list and tiles with the
     // last build: taken coins and used blocks stay so.
-    Dictionary<o<int, int>, World> built = new Dictionary<o<int, int>, World>();
+    Dictionary<Pair<int, int>, World> built = new Dictionary<Pair<int, int>, World>();
 
     /// <summary>Forgets the kept Worlds, so that each planet is next built afresh.</summary>
     public void Forget()
@@ -33,7 +33,7 @@ public class WorldGen : MonoBehaviour
     /// </summary>
     public void GenerateAll()
     {
-        var key = new o<int, int>(seed, area_type);
+        var key = new Pair<int, int>(seed, area_type);
         if (built.TryGetValue(key, out output))
         {
             return;

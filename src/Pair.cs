@@ -1,12 +1,12 @@
 /// <summary>
 /// A pair of values, hashed from both the same way on every run.
 /// </summary>
-public struct o<A, B>
+public struct Pair<A, B>
 {
     public A a;
     public B b;
 
-    public o(A a, B b)
+    public Pair(A a, B b)
     {
         this.a = a;
         this.b = b;
