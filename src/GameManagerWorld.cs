@@ -993,9 +993,9 @@ public partial class GameManagerWorld : MonoBehaviour
             PlanetMesh planetMesh = Transform.Instantiate(planetMeshPrefab);
             planetMesh.Create(Mathf.Lerp(worldRadius, skyRadius, cfs[i]), world.width, paletteSky[4 - i]);
             planetMesh.transform.parent = worldRoot;
-            Vector3 code = Vector3.zero;
-            code.z += 0.1f + i * 0.1f;
-            planetMesh.transform.localPosition = code;
+            Vector3 localPosition = Vector3.zero;
+            localPosition.z += 0.1f + i * 0.1f;
+            planetMesh.transform.localPosition = localPosition;
         }
     }
 
@@ -1257,7 +1257,7 @@ public partial class GameManagerWorld : MonoBehaviour
                         if (!t.bg)
                         {
                             // A tile is skipped only when the tile above is solid, no gap exists
-                            // above it in the column, and both horizontal neighbours are solid.
+                            // below it in the column, and both horizontal neighbours are solid.
                             // Skipping these cuts the collider count. Neighbours wrap around the
                             // seam.
                             if (y < world.height - 1)
@@ -1269,25 +1269,25 @@ public partial class GameManagerWorld : MonoBehaviour
                                 }
                                 if (hasBlockAbove)
                                 {
-                                    // look for a block above that's free to check for edges
-                                    bool foundNonSolidAbove = false;
+                                    // look for a block below that's free to check for edges
+                                    bool foundNonSolidBelow = false;
                                     // Scans from the bottom row up to the row just below this
-                                    // tile, so foundNonSolidAbove reports any open cell beneath
-                                    // it, despite the name.
+                                    // tile, so foundNonSolidBelow reports any open cell beneath
+                                    // it.
                                     for (int i = world.height - 1; i > y; i--)
                                     {
-                                        foundNonSolidAbove = !World.TileSolid(world.tiles[x, i]);
-                                        if (foundNonSolidAbove)
+                                        foundNonSolidBelow = !World.TileSolid(world.tiles[x, i]);
+                                        if (foundNonSolidBelow)
                                             break;
                                     }
 
                                     bool hasBlockLeft = World.TileSolid(world.tiles[(x - 1 + world.width) % world.width, y]);
                                     bool hasBlockRight = World.TileSolid(world.tiles[(x + 1 + world.width) % world.width, y]);
 
-                                    // if there's not a space above us in the column
+                                    // if there's not a space below us in the column
                                     // and we have neighbours on both sides, we aren't an edge tile
                                     // so skip 
-                                    if (!foundNonSolidAbove && hasBlockLeft && hasBlockRight)
+                                    if (!foundNonSolidBelow && hasBlockLeft && hasBlockRight)
                                     {
                                         continue;
                                     }
@@ -2151,8 +2151,8 @@ public partial class GameManagerWorld : MonoBehaviour
                         var pidx = GetTileIndexFromCollider(hit.collider);
                         // pidx.y is up-positive. Row height-1-(y-1) is the tile one step lower,
                         // and y = 0 has nothing below it.
-                        var higherTile = (pidx.y > 0) ? world.tiles[pidx.x, world.height - 1 - (pidx.y - 1)] : new World.Tile();
-                        if (hit.normal.y < -0.1 && aligned && !World.TileSolid(higherTile))
+                        var tileBelow = (pidx.y > 0) ? world.tiles[pidx.x, world.height - 1 - (pidx.y - 1)] : new World.Tile();
+                        if (hit.normal.y < -0.1 && aligned && !World.TileSolid(tileBelow))
                         {
                             Vector2 tilePosition = new Vector2(pidx.x, pidx.y + 1);
                             // bounce!
@@ -2317,8 +2317,8 @@ public partial class GameManagerWorld : MonoBehaviour
                                 var idx = GetTileIndexFromCollider(hit.collider);
                                 // Row height-2-idx.y is the tile one step higher than the landing
                                 // tile. If it is solid the hit is a buried face and is skipped.
-                                var lowerTile = idx.y < world.height - 1 ? world.tiles[idx.x, world.height - 2 - idx.y] : new World.Tile();
-                                if (World.TileSolid(lowerTile))
+                                var tileAbove = idx.y < world.height - 1 ? world.tiles[idx.x, world.height - 2 - idx.y] : new World.Tile();
+                                if (World.TileSolid(tileAbove))
                                 {
                                     // should never happen since we do a boxcast in that direction a few frames before this cast
                                     // if I'm wrong if will teleport slightly but we've fixed enough here, the results aren't critical!
@@ -2733,28 +2733,28 @@ public partial class GameManagerWorld : MonoBehaviour
     }
 
     /// <summary>
-    /// Places tr on the planet from world coordinates. With b set it also rotates tr to match the
-    /// surface angle.
+    /// Places tr on the planet from world coordinates. With rotate set it also rotates tr to match
+    /// the surface angle.
     /// </summary>
-    void TransformWorldToUniverse(Vector2 p, Transform tr, bool b, bool smooth = false, bool absolute = false)
+    void TransformWorldToUniverse(Vector2 p, Transform tr, bool rotate, bool smooth = false, bool absolute = false)
     {
         Vector2 c;
         float angle;
         TransformWorldToUniverse(p, out c, out angle);
 
-        Vector3 code = new Vector3(c.x, c.y, tr.localPosition.z);
+        Vector3 offset = new Vector3(c.x, c.y, tr.localPosition.z);
         float angle2 = (2f * Mathf.PI * p.x / (float)world.width) - 0 * Mathf.PI;
         float r = worldRadius + p.y;
 
         if (absolute)
         {
-            tr.position = worldRoot.position + code;
+            tr.position = worldRoot.position + offset;
         }
         else
         {
-            tr.localPosition = code;
+            tr.localPosition = offset;
         }
-        if (b)
+        if (rotate)
         {
             Quaternion quat = Quaternion.Euler(0, 0, angle);
             float slerp_speed = 45;
