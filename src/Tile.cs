@@ -70,13 +70,13 @@ public class Tile : MonoBehaviour
 		mesh = GetComponent<MeshFilter>().mesh;
 		verts = mesh.vertices;
 		// Width grows with height, so tiles farther out from the centre come out wider.
-		float oneOverTwoPi = 0.5f / worldRadius;
+		float halfWidthPerHeight = 0.5f / worldRadius;
 		float scale = 1.025f;
 		for (int i = 0; i < verts.Length; ++i)
 		{
 			float height = worldRadius + cy + verts[i].y * transform.localScale.y * scale;
 			float sign = verts[i].x;
-			float width = oneOverTwoPi * height;
+			float width = halfWidthPerHeight * height;
 			// Only the side of x is kept; every vertex is pushed to the left or right edge.
 			if (sign < 0)
 			{
