@@ -23,7 +23,7 @@ public class Background : MonoBehaviour
 		// depth, so the quad still covers the view as it rotates.
 		Vector3 scale = 3.0f * cam.ScreenToWorldPoint(new Vector3(cam.pixelWidth, cam.pixelHeight, -cam.transform.position.z));
 		transform.localScale = scale;
-		m_offset = (Vector2)Vector3.zero;
+		m_offset = Vector2.zero;
 		m_renderer = GetComponent<Renderer>();
 		m_renderer.material.SetTexture("_MainTex", m_texture);
 	}

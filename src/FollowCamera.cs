@@ -29,8 +29,7 @@ public class FollowCamera : MonoBehaviour
 		transform.position = followTransform.position;
 		// The camera is turned 90 degrees from the followed object so the ship's up axis maps to
 		// screen sideways.
-		Quaternion temp = followTransform.rotation * Quaternion.Euler(0, 0, 90);
-		transform.rotation = temp;
+		transform.rotation = followTransform.rotation * Quaternion.Euler(0, 0, 90);
 		m_screenDims = new Vector2I(Screen.width, Screen.height);
 	}
 
@@ -79,10 +78,9 @@ public class FollowCamera : MonoBehaviour
 			randCir.Normalize();
 			pos += (Vector3)randCir * m_screenShakeAmount;
 
-			Vector2 hudOff = randCir;
-			m_hudOffset = hudOff;
+			m_hudOffset = randCir;
 			// avoid black screen effect
-			m_hudShake.transform.position = m_hudInitPos + (Vector3)hudOff;
+			m_hudShake.transform.position = m_hudInitPos + m_hudOffset;
 		}
 		transform.position = pos;
 

@@ -716,7 +716,7 @@ public partial class GameManagerUniverse : MonoBehaviour
 		Vector2 perturbVec = new Vector2(noiseX, noiseY) * m_cellSize * 0.5f;
 		pos += perturbVec;
 		
-		GameObject newWorld = Instantiate( m_worldPrefab, pos, Quaternion.identity ) as GameObject;
+		GameObject newWorld = Instantiate( m_worldPrefab, pos, Quaternion.identity );
 		newWorld.name = "Planet" + x + "x" + y;
 		newWorld.transform.parent = m_worldsParent.transform;
 

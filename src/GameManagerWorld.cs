@@ -949,7 +949,7 @@ public partial class GameManagerWorld : MonoBehaviour
         e.f = face;
 
         if (e.go == null)
-            e.go = Transform.Instantiate(prefab, new Vector3(0.0f, 0.0f, 0.0f), Quaternion.identity) as Transform;
+            e.go = Transform.Instantiate(prefab, new Vector3(0.0f, 0.0f, 0.0f), Quaternion.identity);
 
         e.go.parent = worldRoot;
         e.go.name = name;
@@ -964,7 +964,7 @@ public partial class GameManagerWorld : MonoBehaviour
         {
             // create world collider and attach it
             var src = (e == player ? entityCollider : goombaCollider);
-            e.worldCollider = Transform.Instantiate(src, e.p, Quaternion.identity) as BoxCollider2D;
+            e.worldCollider = Transform.Instantiate(src, e.p, Quaternion.identity);
             e.worldCollider.name = name + " (world)";
             e.worldCollider.transform.parent = worldCollidersRoot;
             e.worldCollider.GetComponent<EntityRef>().e = e;
@@ -1138,7 +1138,7 @@ public partial class GameManagerWorld : MonoBehaviour
         if (world.seed == 0)
         {
             // let's add the toad
-            Entity toad = SpawnToad(toadSpawnPosition);
+            SpawnToad(toadSpawnPosition);
         }
 
         for (int x = 0; x < world.width; ++x)
@@ -1157,7 +1157,7 @@ public partial class GameManagerWorld : MonoBehaviour
                     {
                         // Tile angle in radians: column wx of width W sits at 2πwx/W around the
                         // planet.
-                        float angle = (2f * Mathf.PI * wx / (float)world.width) - 0 * Mathf.PI;
+                        float angle = (2f * Mathf.PI * wx / world.width) - 0 * Mathf.PI;
                         float scaleY = 1.0f;
 
                         switch (type)
@@ -1172,7 +1172,7 @@ public partial class GameManagerWorld : MonoBehaviour
                         }
 
                         Transform go = PrefabFromTileType(type).transform;
-                        Transform tile = Transform.Instantiate(go, Vector3.zero, Quaternion.identity) as Transform;
+                        Transform tile = Transform.Instantiate(go, Vector3.zero, Quaternion.identity);
 
                         // TransformToUniverse is called while the tile has no parent. The
                         // resulting localPosition is stored and restored after reparenting, so the
@@ -1294,7 +1294,7 @@ public partial class GameManagerWorld : MonoBehaviour
                                 }
                             }
 
-                            BoxCollider2D col = Transform.Instantiate(tileCollider, new Vector2(wx, wy), Quaternion.identity) as BoxCollider2D;
+                            BoxCollider2D col = Transform.Instantiate(tileCollider, new Vector2(wx, wy), Quaternion.identity);
                             col.transform.parent = tileColliderRoot;
                             col.transform.localScale = new Vector3(col.transform.localScale.x, scaleY, col.transform.localScale.z);
                             // link up to clean tile
@@ -1307,7 +1307,7 @@ public partial class GameManagerWorld : MonoBehaviour
                             if (wx == 0)
                             {
                                 // fake one
-                                BoxCollider2D ncol = Transform.Instantiate(tileCollider, new Vector2(world.width, wy), Quaternion.identity) as BoxCollider2D;
+                                BoxCollider2D ncol = Transform.Instantiate(tileCollider, new Vector2(world.width, wy), Quaternion.identity);
                                 ncol.transform.parent = tileColliderRoot;
                                 // This scales z by scaleY, while the main collider above scales y.
                                 ncol.transform.localScale = new Vector3(col.transform.localScale.x, col.transform.localScale.y, scaleY);
@@ -1320,7 +1320,7 @@ public partial class GameManagerWorld : MonoBehaviour
                             else if (wx == (world.width - 1))
                             {
                                 // fake one
-                                BoxCollider2D ncol = Transform.Instantiate(tileCollider, new Vector2(-1, wy), Quaternion.identity) as BoxCollider2D;
+                                BoxCollider2D ncol = Transform.Instantiate(tileCollider, new Vector2(-1, wy), Quaternion.identity);
                                 ncol.transform.parent = tileColliderRoot;
                                 ncol.transform.localScale = new Vector3(col.transform.localScale.x, col.transform.localScale.y, scaleY);
                                 idx = ncol.GetComponent<TileIndex>();
@@ -1537,7 +1537,7 @@ public partial class GameManagerWorld : MonoBehaviour
     {
         if (index >= 0 && index < BgPartPrefabs.Length)
         {
-            Transform t = Transform.Instantiate(BgPartPrefabs[index], new Vector3(0, 0, -11), Quaternion.identity) as Transform;
+            Transform t = Transform.Instantiate(BgPartPrefabs[index], new Vector3(0, 0, -11), Quaternion.identity);
             t.gameObject.isStatic = true;
             t.parent = bgRoot;
             t.name = "bg";
@@ -1608,8 +1608,7 @@ public partial class GameManagerWorld : MonoBehaviour
 
     TileIndex GetTileIndexFromCollider(Collider2D collider)
     {
-        var idx = collider.GetComponent<TileIndex>();
-        return idx;
+        return collider.GetComponent<TileIndex>();
     }
 
     /// <summary>
@@ -1977,8 +1976,7 @@ public partial class GameManagerWorld : MonoBehaviour
 
     Entity EntityFromGameObject(GameObject go)
     {
-        EntityRef ef = go.GetComponent<EntityRef>();
-        return ef.e;
+        return go.GetComponent<EntityRef>().e;
     }
 
     void UpdateEntity(Entity e)
@@ -2182,8 +2180,7 @@ public partial class GameManagerWorld : MonoBehaviour
                                     if (g.type == EntityType.CoinStatic) continue;
                                     if (g.type == EntityType.CoinDynamic) continue;
 
-                                    Vector2 gpos = g.p;
-                                    Vector2 goff = gpos - tilePosition;
+                                    Vector2 goff = g.p - tilePosition;
 
                                     // Entities standing on the struck tile, within ±0.5
                                     // horizontally and ±0.3 vertically, are thrown upward. Goombas
@@ -2206,12 +2203,11 @@ public partial class GameManagerWorld : MonoBehaviour
                                 {
                                     float r = UnityEngine.Random.value;
 
-                                    var cp = new Vector2(pidx.x, pidx.y + 1);
                                     // Question block rewards: a 75% coin, a 15% mushroom and a 10%
                                     // goomba.
                                     if (r < 0.75)
                                     {
-                                        var coin = SpawnDynamicCoin(cp);
+                                        var coin = SpawnDynamicCoin(tilePosition);
                                         coin.manualTriggerJump = true;
                                         // A dynamic coin is killed at once with reason Pinged, so
                                         // it only plays its pop animation and counts as collected.
@@ -2220,7 +2216,7 @@ public partial class GameManagerWorld : MonoBehaviour
                                     }
                                     else if (r < 0.9)
                                     {
-                                        var mushroom = SpawnMushroom(cp);
+                                        var mushroom = SpawnMushroom(tilePosition);
                                         mushroom.manualTriggerJump = true;
                                         soundManager.Play(SoundManager.Sound.GoombaSquish);
                                     }
@@ -2235,7 +2231,7 @@ public partial class GameManagerWorld : MonoBehaviour
                                         {
                                             type = worldInfo.goombaTypeRare;
                                         }
-                                        var goomba = SpawnGoomba(cp, type);
+                                        var goomba = SpawnGoomba(tilePosition, type);
                                         goomba.manualTriggerJump = true;
                                         soundManager.Play(SoundManager.Sound.Jump);
                                     }
@@ -2330,7 +2326,7 @@ public partial class GameManagerWorld : MonoBehaviour
                                 e.onGround = true;
                                 e.v.y = 0;
                                 // Landing snaps to the top of the tile, at up-positive y+1.
-                                p = new Vector2(hit.centroid.x, (float)(idx.y + 1));
+                                p = new Vector2(hit.centroid.x, idx.y + 1);
                                 InterruptIdle(e);
                                 GetAnimator(e).SetTrigger("onGround");
                             }
@@ -2743,8 +2739,6 @@ public partial class GameManagerWorld : MonoBehaviour
         TransformWorldToUniverse(p, out c, out angle);
 
         Vector3 offset = new Vector3(c.x, c.y, tr.localPosition.z);
-        float angle2 = (2f * Mathf.PI * p.x / (float)world.width) - 0 * Mathf.PI;
-        float r = worldRadius + p.y;
 
         if (absolute)
         {
@@ -2779,7 +2773,7 @@ public partial class GameManagerWorld : MonoBehaviour
     /// </summary>
     void TransformWorldToUniverse(Vector2 p, out Vector2 c, out float angle)
     {
-        float a = 2f * Mathf.PI * p.x / (float)world.width;
+        float a = 2f * Mathf.PI * p.x / world.width;
         float r = worldRadius + p.y;
         c = new Vector2(r * Mathf.Sin(a), r * Mathf.Cos(a));
         angle = -a * Mathf.Rad2Deg;

@@ -172,7 +172,7 @@ public class WorldGenImageChunk : WorldGenChunk
 
 					_w.tiles[x_pos, h] = (World.Tile)(-1);
 					string o = BlockLUT[lut].obj;
-					Vector2 v = new Vector2((float)x_pos, (float)h);
+					Vector2 v = new Vector2(x_pos, h);
 					if (o == "coin")
 						_w.coins.Add(v);
 					else if (o == "goomba")
