@@ -470,12 +470,12 @@ public partial class GameManagerUniverse : MonoBehaviour
 
 		// Fire2 stays swallowed after returning to the ship until it is released once, so the same
 		// press that left a world cannot land again.
-		bool wasDownLastUpdate = Input.GetAxis("Fire2") > 0;
-		if ( m_spawnKeyDownNeedsRetrigger && !wasDownLastUpdate ) {
+		bool fire2Down = Input.GetAxis("Fire2") > 0;
+		if ( m_spawnKeyDownNeedsRetrigger && !fire2Down ) {
 			// Swallow input until we don't receive a 'key down'
 			m_spawnKeyDownNeedsRetrigger = false;
 		} else if ( !m_spawnKeyDownNeedsRetrigger ) {
-			if (wasDownLastUpdate) {
+			if (fire2Down) {
 				m_spawnKeyDown = true;
 			} else if ( m_spawnKeyDown ) {
 				m_spawnKeyDown = false;

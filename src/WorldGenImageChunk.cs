@@ -105,7 +105,7 @@ public class WorldGenImageChunk : WorldGenChunk
 		bool flip = Random.Range(0, 100) < 50;
 
 		Texture2D t2d = p.t;
-		Color32[] palette = t2d.GetPixels32();
+		Color32[] pixels = t2d.GetPixels32();
 		int pw = t2d.width;
 
 		int width = end_x - start_x;
@@ -121,7 +121,7 @@ public class WorldGenImageChunk : WorldGenChunk
 				// _w.height-1-h, so an image taller than the world skips its top rows. Columns run
 				// right to left unless flip is set.
 				int pi = ((flip ? c : t2d.width - c - 1) + ((_w.height - 1 - h) * pw));
-				Color pc = palette[pi];
+				Color pc = pixels[pi];
 
 				// this crazy piece of code attempts to find a color in BlockLUT
 				// that's the closest to the color thats been read from an image
